@@ -131,7 +131,8 @@ namespace MyCustomLauncher
 
             Directory.CreateDirectory(playnitePath);
 
-            string gameBaseUrl = MetadataBaseUrl.TrimEnd('/') + "/" + gameSlug + "/";
+            // FP_METADATA_URL, when set, points the metadata at another server.
+            string gameBaseUrl = (Environment.GetEnvironmentVariable("FP_METADATA_URL") ?? MetadataBaseUrl).TrimEnd('/') + "/" + gameSlug + "/";
 
             DownloadFile(gameBaseUrl + "metadata.xml", Path.Combine(playnitePath, "metadata.xml"));
             DownloadAsset(gameBaseUrl, "icon", new[] { ".ico", ".png", ".jpg", ".jpeg" }, playnitePath);
@@ -145,7 +146,8 @@ namespace MyCustomLauncher
             using (WebClient client = new WebClient())
             {
                 client.Headers.Add("User-Agent", "obviFenLauncher/1.0");
-                doc = XDocument.Parse(client.DownloadString(CatalogUrl));
+                // FP_CATALOG_URL, when set, points the catalog at another server.
+                doc = XDocument.Parse(client.DownloadString(Environment.GetEnvironmentVariable("FP_CATALOG_URL") ?? CatalogUrl));
             }
 
             XElement root = doc.Root;

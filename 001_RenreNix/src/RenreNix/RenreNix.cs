@@ -23,7 +23,7 @@ namespace RenreNix
 {
     public class RenreNix : GenericPlugin
     {
-        public const string CatalogUrl = "https://dl.example/games/catalog.xml";
+        public const string CatalogUrl = "https://downloads.example/games/catalog.xml";
 
         private static readonly ILogger logger = LogManager.GetLogger();
         private RenreNixSettingsViewModel settings;

@@ -72,7 +72,7 @@ namespace RenreNix
                 {
                     progressArgs.ProgressMaxValue = 100;
                     progressArgs.IsIndeterminate = false;
-                    StartInstallation(manifest, progressArgs);
+                    StartInstallation(manifest, progressArgs, cancelToken);
                 }
                 catch (OperationCanceledException)
                 {
@@ -137,8 +137,9 @@ namespace RenreNix
         private GameManifest GetManifest()
         {
             var slug = CatalogHelper.NormalizeToSlug(game.Name);
+            // FP_CATALOG_URL, when set, points the catalog at another server.
             return CatalogHelper.GetManifest(
-                "https://downloads.example/games/catalog.xml", slug);
+                Environment.GetEnvironmentVariable("FP_CATALOG_URL") ?? RenreNix.CatalogUrl, slug);
         }
 
 
@@ -149,9 +150,12 @@ namespace RenreNix
         /// </summary>
         private void StartInstallation(
             GameManifest manifest,
-            GlobalProgressActionArgs progressArgs)
+            GlobalProgressActionArgs progressArgs,
+            CancellationToken installCancelToken)
         {
-            var cancelToken = progressArgs.CancelToken;
+            // Either the progress dialog or the controller's Cancel stops the install.
+            var cancelToken = CancellationTokenSource.CreateLinkedTokenSource(
+                progressArgs.CancelToken, installCancelToken).Token;
             if (manifest.InstallSize <= 0)
             {
                 throw new InvalidDataException("مقدار InstallSize در مانیفست تعریف نشده یا نامعتبر است.");
@@ -241,6 +245,7 @@ namespace RenreNix
             {
                 if (!ArchiveHelper.IsValidArchive(archivePath, manifest.ArchivePassword))
                 {
+                    TryDeleteInvalidArchive(archivePath);
                     Logger.Error(
                         "Downloaded archive failed password/content validation. Path: "
                         + archivePath + ", PasswordProvided: "
@@ -264,6 +269,7 @@ namespace RenreNix
             // without reading the whole file.
             if (actualSize != manifest.InstallSize)
             {
+                TryDeleteInvalidArchive(archivePath);
                 throw new InvalidDataException(
                     "حجم فایل دانلودشده با مانیفست مطابقت ندارد.\nحجم مورد انتظار: "
                     + manifest.InstallSize
@@ -285,6 +291,7 @@ namespace RenreNix
             if (!string.Equals(actualHash, expectedHash,
                 StringComparison.OrdinalIgnoreCase))
             {
+                TryDeleteInvalidArchive(archivePath);
                 throw new InvalidDataException(
                     "فایل دانلودشده سالم نیست؛ مقدار SHA256 مطابقت ندارد.\n"
                     + "SHA256 مورد انتظار: " + expectedHash + "\n"
@@ -496,6 +503,9 @@ namespace RenreNix
                 Directory.Delete(directory, true);
         }
 
+        /// <summary>
+        /// Removes a bad archive with its download state, so the next attempt downloads it anew.
+        /// </summary>
         private static void TryDeleteInvalidArchive(
             string archivePath)
         {
@@ -503,6 +513,7 @@ namespace RenreNix
             {
                 if (File.Exists(archivePath))
                     File.Delete(archivePath);
+                DownloadHelper.DeleteDownloadState(archivePath);
             }
             catch
             {
