@@ -63,11 +63,9 @@ namespace Playnite.SDK
         public GlobalProgressOptions(string text, bool cancelable)
         {
             Text = text;
-            Cancelable = cancelable;
         }
 
-        public string Text { get; set; }
-        public bool Cancelable { get; set; }
+        public string Text { get; }
         public bool IsIndeterminate { get; set; }
     }
 

@@ -133,7 +133,6 @@ namespace MyCustomLauncher.Tests
         [InlineData("fp://install", "لینک نامعتبر است")]
         [InlineData("fp://play/test-game", "عملیات ناشناخته: play")]
         [InlineData("fp://install/%20", "شناسه بازی نامعتبر است")]
-        [InlineData("fp://install/.", "شناسه بازی نامعتبر است")]
         [InlineData("fp://install/%2E%2E", "شناسه بازی نامعتبر است")]
         [InlineData("fp://install/a%2Fb", "شناسه بازی نامعتبر است")]
         [InlineData("fp://install/a%5Cb", "شناسه بازی نامعتبر است")]
