@@ -1,4 +1,4 @@
-// Stand-in for the servers the code names (https://downloads.example/..., https://dl.example/...) on
+// Stand-in for the servers the code names (https://downloads.example/...) on
 // this machine: serves one folder over HTTP on 127.0.0.1 and a given port. GET gives a file, 404 a
 // missing one, and a Range header of the forms bytes=a-b and bytes=a- gives 206 with Content-Range.
 using System;
