@@ -70,21 +70,24 @@ namespace ControllerAutoConfig
             if (worker == null) return;
             lifetime.Cancel();
             // The wait is capped at 3 seconds so launcher shutdown cannot hang. After a timeout
-            // the worker may still be running its own cleanup.
-            try { worker.Wait(3000); }
+            // the worker may still be running its own cleanup, with its token, so the source is
+            // disposed only once the worker has ended.
+            var stopped = false;
+            try { stopped = worker.Wait(3000); }
             catch (Exception exception) { Logger.Warn(exception, "Controller supervisor did not stop cleanly."); }
             worker = null;
-            lifetime.Dispose();
+            if (stopped) lifetime.Dispose();
             lifetime = null;
         }
 
         private void Run()
         {
+            var token = lifetime.Token;
             try
             {
                 Initialize();
                 var nextReconcile = DateTime.MinValue;
-                while (!lifetime.IsCancellationRequested)
+                while (!token.IsCancellationRequested)
                 {
                     if (DateTime.UtcNow >= nextReconcile)
                     {
@@ -99,11 +102,11 @@ namespace ControllerAutoConfig
                         // A 4 ms wait while mirroring keeps input latency low; when no controller
                         // is present, 100 ms keeps idle cost down. Either wait ends at once on
                         // cancellation.
-                        lifetime.Token.WaitHandle.WaitOne(4);
+                        token.WaitHandle.WaitOne(4);
                     }
                     else
                     {
-                        lifetime.Token.WaitHandle.WaitOne(100);
+                        token.WaitHandle.WaitOne(100);
                     }
                 }
             }
@@ -171,13 +174,14 @@ namespace ControllerAutoConfig
                 // hidden again.
                 if (!string.IsNullOrEmpty(activeInstancePath) && !hiddenDevices.Contains(activeInstancePath))
                 {
+                    // Only paths this class asked to hide are recorded, before the command runs so
+                    // that one which failed part way is undone too; Shutdown and the failure path
+                    // unhide only those.
+                    hiddenDevices.Add(activeInstancePath);
                     if (!RunCli("--dev-hide \"" + activeInstancePath + "\""))
                     {
                         throw new InvalidOperationException("HidHide rejected the physical controller.");
                     }
-                    // Only paths this class hid are recorded, so Shutdown and the failure path
-                    // unhide only those.
-                    hiddenDevices.Add(activeInstancePath);
                 }
 
                 connectedSource.Properties.BufferSize = 64;
@@ -305,8 +309,14 @@ namespace ControllerAutoConfig
                 using (var process = Process.Start(startInfo))
                 {
                     // Success means the process started, exited within 3 seconds and returned 0; a
-                    // missing CLI or a timeout counts as failure.
-                    return process != null && process.WaitForExit(3000) && process.ExitCode == 0;
+                    // missing CLI or a timeout counts as failure, and a process that timed out is
+                    // killed so that it cannot finish later.
+                    if (process != null && !process.WaitForExit(3000))
+                    {
+                        process.Kill();
+                        return false;
+                    }
+                    return process != null && process.ExitCode == 0;
                 }
             }
             catch (Exception exception)

@@ -102,7 +102,8 @@ namespace MyCustomLauncher
 
         private static void ProcessProtocolRequest(string protocolUri, string baseDir)
         {
-            string path = protocolUri.Replace(ProtocolName + "://", "");
+            // Main accepts the scheme in any letter case, so it is cut off by its length.
+            string path = protocolUri.Substring((ProtocolName + "://").Length);
             path = path.Trim('/');
             string[] parts = path.Split('/');
 

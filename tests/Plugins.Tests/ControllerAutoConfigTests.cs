@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using Playnite.SDK;
 using Playnite.SDK.Events;
 using Xunit;
@@ -19,11 +20,19 @@ namespace Plugins.Tests
         private readonly string workingDirectory = Environment.CurrentDirectory;
         private readonly ControllerAutoConfig.ControllerAutoConfig plugin;
 
-        public ControllerBench(string device)
+        public ControllerBench(string device, int hideSeconds = 0)
         {
             Environment.CurrentDirectory = Sandbox.Root;
             Directory.CreateDirectory(HidHideFolder);
-            File.Copy(Path.Combine(AppContext.BaseDirectory, "hidhidecli.exe"), Path.Combine(HidHideFolder, "hidhidecli.exe"));
+            var cli = Path.Combine(HidHideFolder, "hidhidecli.exe");
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "hidhidecli.exe"), cli);
+            if (hideSeconds > 0)
+            {
+                // A slow HidHide: a hide takes effect only after that many seconds.
+                var script = File.ReadAllLines(cli).ToList();
+                script.Insert(1, "[ \"$1\" = --dev-hide ] && sleep " + hideSeconds);
+                File.WriteAllLines(cli, script);
+            }
             Attach(device);
             plugin = new ControllerAutoConfig.ControllerAutoConfig(new PlayniteHostApi(Sandbox.PathOf("Playnite")));
             plugin.OnApplicationStarted(new OnApplicationStartedEventArgs());
@@ -103,6 +112,20 @@ namespace Plugins.Tests
                 bench.Stop();
 
                 Assert.Contains("Connected: False", bench.Pad);
+                Assert.Equal(string.Empty, bench.HidHide);
+            }
+        }
+
+        [Fact]
+        public void LeavesNothingHiddenWhenTheHideTimesOut()
+        {
+            using (var bench = new ControllerBench(ControllerBench.Device(PlayStation, PlayStationPath), hideSeconds: 4))
+            {
+                Helpers.WaitFor(() => bench.Console.Text.Contains("HidHide rejected the physical controller."), () => bench.Console.Text);
+                bench.Stop();
+
+                // By now the slow hide would have taken effect.
+                Thread.Sleep(2000);
                 Assert.Equal(string.Empty, bench.HidHide);
             }
         }

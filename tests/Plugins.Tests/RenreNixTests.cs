@@ -149,6 +149,7 @@ namespace Plugins.Tests
                 var manifest = CatalogHelper.GetManifest(catalog, "Half-Life: Alyx");
                 Assert.Equal("Alyx", manifest.Title);
                 Assert.Equal(0, manifest.InstallSize);
+                Assert.Equal("Alyx", CatalogHelper.GetManifest(catalog, "Half-Life  -  Alyx").Title);
                 Assert.Throws<FileNotFoundException>(() => CatalogHelper.GetManifest(catalog, "Portal"));
 
                 bench.Serve("catalog.xml", System.Text.Encoding.UTF8.GetBytes("<Games><Game slug='portal' /></Games>"));
@@ -169,25 +170,38 @@ namespace Plugins.Tests
             {
                 bench.Publish(GameArchive, game => game.Element(element).Value = value);
 
-                bench.Controller().Install(new InstallActionArgs());
-
+                Assert.True(InstallEndsCancelled(bench));
                 Assert.Contains("[خطای نصب] خطا در نصب بازی:\n" + message, bench.Console.Text);
                 Assert.False(File.Exists(Path.Combine(bench.GameFolder, "game.exe")));
             }
         }
 
         [Fact]
-        public void RefusesGameWithoutInstallFolder()
+        public void RefusesGameWithoutInstallFolderOrCatalogEntry()
         {
             using (var bench = new InstallBench())
             {
                 bench.Publish(GameArchive);
                 bench.Game.InstallDirectory = string.Empty;
-
-                bench.Controller().Install(new InstallActionArgs());
-
+                Assert.True(InstallEndsCancelled(bench));
                 Assert.Contains("InstallDirectory برای بازی مشخص نشده است", bench.Console.Text);
+
+                bench.Game.Name = "Other Game";
+                Assert.True(InstallEndsCancelled(bench));
+                Assert.Contains("مانیفست بازی پیدا نشد", bench.Console.Text);
             }
+        }
+
+        /// <summary>
+        /// Installs and tells whether the install ended as cancelled, as a failed one must.
+        /// </summary>
+        private static bool InstallEndsCancelled(InstallBench bench)
+        {
+            var controller = bench.Controller();
+            var cancelled = false;
+            controller.InstallationCancelled += (sender, args) => cancelled = true;
+            controller.Install(new InstallActionArgs());
+            return cancelled;
         }
 
         [Fact]

@@ -34,10 +34,10 @@ namespace RenreNix
             normalized = normalized.Replace("'", "");
             normalized = normalized.Replace(".", "");
             // Hyphens become spaces before Trim so that leading or trailing hyphens are trimmed
-            // away too.
+            // away too, and each run of spaces becomes one hyphen.
             normalized = normalized.Replace("-", " ");
             normalized = normalized.Trim();
-            normalized = normalized.Replace(" ", "-");
+            normalized = string.Join("-", normalized.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries));
             return normalized;
         }
 

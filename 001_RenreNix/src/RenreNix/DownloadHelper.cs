@@ -349,7 +349,7 @@ namespace RenreNix
             bool supportsRanges;
             var canResume = TryGetDownloadInfo(url, out metadataTotalBytes, out supportsRanges);
             // Resumes only when the probe succeeded, the metadata matches the probed size and a
-            // partial file exists. Otherwise it starts over from zero.
+            // partial file exists. Otherwise it starts over from zero; a complete file is kept.
             var existingFileLength = IsMatchingMetadata(metadataPath, url, canResume ? metadataTotalBytes : 0L) && File.Exists(destinationPath)
                 ? new FileInfo(destinationPath).Length
                 : 0L;
@@ -357,6 +357,10 @@ namespace RenreNix
             {
                 DeleteFile(destinationPath);
                 DeleteFile(metadataPath);
+            }
+            else if (existingFileLength == metadataTotalBytes)
+            {
+                return;
             }
 
             var request = (HttpWebRequest)WebRequest.Create(url);
@@ -405,6 +409,13 @@ namespace RenreNix
                         downloadedBytes += bytesRead;
                         ReportProgress(progressCallback, downloadedBytes, totalBytes, stopwatch);
                     }
+                }
+
+                // A stream that ends short is a transient error, so the next attempt resumes from
+                // the new length.
+                if (downloadedBytes < totalBytes)
+                {
+                    throw new IOException("The download connection ended before the file was complete.");
                 }
             }
         }

@@ -53,6 +53,7 @@ namespace RenreNix
             catch (Exception ex)
             {
                 playniteApi.Dialogs.ShowErrorMessage("مانیفست بازی پیدا نشد:\n" + ex.Message, "خطای نصب");
+                InvokeOnInstallationCancelled(new GameInstallationCancelledEventArgs());
                 return;
             }
 
@@ -91,13 +92,17 @@ namespace RenreNix
                         playniteApi.Dialogs.ShowErrorMessage(
                             "خطا در نصب بازی:\n" + GetErrorMessage(exception),
                             "خطای نصب");
+                        InvokeOnInstallationCancelled(new GameInstallationCancelledEventArgs());
                     }
                 }
                 catch (Exception ex)
                 {
+                    // A failed install is shown, then ended as cancelled so the game is no longer
+                    // marked as installing.
                     playniteApi.Dialogs.ShowErrorMessage(
                         "خطا در نصب بازی:\n" + GetErrorMessage(ex),
                         "خطای نصب");
+                    InvokeOnInstallationCancelled(new GameInstallationCancelledEventArgs());
                 }
                 finally
                 {
