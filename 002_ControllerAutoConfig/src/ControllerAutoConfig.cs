@@ -286,8 +286,8 @@ namespace ControllerAutoConfig
 
         private void RegisterPlayniteApps()
         {
-            var pluginPath = Process.GetCurrentProcess().MainModule.FileName;
-            var playniteFolder = Path.GetDirectoryName(pluginPath);
+            var playnitePath = Process.GetCurrentProcess().MainModule.FileName;
+            var playniteFolder = Path.GetDirectoryName(playnitePath);
             var desktop = Path.Combine(playniteFolder, "Playnite.DesktopApp.exe");
             var fullscreen = Path.Combine(playniteFolder, "Playnite.FullscreenApp.exe");
             if (File.Exists(desktop)) RunCli("--app-reg \"" + desktop + "\"");
@@ -399,21 +399,21 @@ namespace ControllerAutoConfig
 
             short leftX, leftY;
             Normalize(state.X, state.Y, out leftX, out leftY);
-            short direct, rotation;
+            short rightX, rightY;
             // Only the generic wired profile reads the right stick from RotationZ (X) and Z (Y);
             // the other profiles use them the other way round.
             if (kind == ProfileKind.GenericWired)
             {
-                Normalize(state.RotationZ, state.Z, out direct, out rotation);
+                Normalize(state.RotationZ, state.Z, out rightX, out rightY);
             }
             else
             {
-                Normalize(state.Z, state.RotationZ, out direct, out rotation);
+                Normalize(state.Z, state.RotationZ, out rightX, out rightY);
             }
             output.SetAxisValue(Xbox360Axis.LeftThumbX, leftX);
             output.SetAxisValue(Xbox360Axis.LeftThumbY, leftY);
-            output.SetAxisValue(Xbox360Axis.RightThumbX, direct);
-            output.SetAxisValue(Xbox360Axis.RightThumbY, rotation);
+            output.SetAxisValue(Xbox360Axis.RightThumbX, rightX);
+            output.SetAxisValue(Xbox360Axis.RightThumbY, rightY);
 
             var pov = state.PointOfViewControllers != null && state.PointOfViewControllers.Length > 0
                 ? state.PointOfViewControllers[0]

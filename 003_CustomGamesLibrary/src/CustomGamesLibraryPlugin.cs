@@ -306,7 +306,6 @@ namespace CustomGamesLibrary
                         continue;
                     }
 
-                    var appPath = PlayniteApi.Paths.ApplicationPath;
                     // InstallDirectory may hold variables such as {PlayniteDir}, so it is expanded
                     // before the file system is used.
                     var resolvedFolder = PlayniteApi.ExpandGameVariables(addedGame, addedGame.InstallDirectory);

@@ -256,7 +256,7 @@ namespace DraveNex
                 // This cast to the dictionary type is not checked, so an item in "packs" that is
                 // not an object throws. The catch below then discards every pack, including ones
                 // already read.
-                foreach (System.Collections.Generic.Dictionary<string, object> pd in packsData)
+                foreach (Dictionary<string, object> pd in packsData)
                 {
                     var pack = new GamePack
                     {
@@ -271,7 +271,7 @@ namespace DraveNex
                     {
                         foreach (var g in gamesList)
                         {
-                            if (g is System.Collections.Generic.Dictionary<string, object> gd)
+                            if (g is Dictionary<string, object> gd)
                             {
                                 pack.Games.Add(new GameItem
                                 {

@@ -128,17 +128,17 @@ namespace MyCustomLauncher
             }
 
             string installPath = Path.Combine(baseDir, "Games", targetFolder);
-            string playnitePath = Path.Combine(installPath, "playnite_files");
+            string playniteFilesDir = Path.Combine(installPath, "playnite_files");
 
-            Directory.CreateDirectory(playnitePath);
+            Directory.CreateDirectory(playniteFilesDir);
 
             // FP_METADATA_URL, when set, points the metadata at another server.
             string gameBaseUrl = (Environment.GetEnvironmentVariable("FP_METADATA_URL") ?? MetadataBaseUrl).TrimEnd('/') + "/" + gameSlug + "/";
 
-            DownloadFile(gameBaseUrl + "metadata.xml", Path.Combine(playnitePath, "metadata.xml"));
-            DownloadAsset(gameBaseUrl, "icon", new[] { ".ico", ".png", ".jpg", ".jpeg" }, playnitePath);
-            DownloadAsset(gameBaseUrl, "cover", new[] { ".jpg", ".png", ".jpeg" }, playnitePath);
-            DownloadAsset(gameBaseUrl, "background", new[] { ".jpg", ".png", ".jpeg" }, playnitePath);
+            DownloadFile(gameBaseUrl + "metadata.xml", Path.Combine(playniteFilesDir, "metadata.xml"));
+            DownloadAsset(gameBaseUrl, "icon", new[] { ".ico", ".png", ".jpg", ".jpeg" }, playniteFilesDir);
+            DownloadAsset(gameBaseUrl, "cover", new[] { ".jpg", ".png", ".jpeg" }, playniteFilesDir);
+            DownloadAsset(gameBaseUrl, "background", new[] { ".jpg", ".png", ".jpeg" }, playniteFilesDir);
         }
 
         private static XElement FindCatalogGame(string slug)
@@ -170,8 +170,8 @@ namespace MyCustomLauncher
             // read.
             foreach (XElement game in root.Elements("Game"))
             {
-                XAttribute id = game.Attribute("slug");
-                if (id != null && string.Equals(id.Value, slug, StringComparison.OrdinalIgnoreCase))
+                XAttribute slugAttribute = game.Attribute("slug");
+                if (slugAttribute != null && string.Equals(slugAttribute.Value, slug, StringComparison.OrdinalIgnoreCase))
                 {
                     return game;
                 }
@@ -241,8 +241,6 @@ namespace MyCustomLauncher
 
         private static void DownloadAsset(string baseUrl, string assetName, string[] extensions, string destinationDirectory)
         {
-            WebException notFoundException = null;
-
             // Extensions are tried in array order and the first successful download wins, so only
             // one file per asset is kept, named assetName plus that extension.
             foreach (string extension in extensions)
@@ -267,7 +265,6 @@ namespace MyCustomLauncher
                             File.Delete(destination);
                         }
 
-                        notFoundException = ex;
                         continue;
                     }
 
@@ -282,7 +279,7 @@ namespace MyCustomLauncher
                 }
             }
 
-            throw new FileNotFoundException("فایل " + assetName + " برای بازی پیدا نشد.", notFoundException == null ? baseUrl + assetName : baseUrl + assetName);
+            throw new FileNotFoundException("فایل " + assetName + " برای بازی پیدا نشد.", baseUrl + assetName);
         }
 
         private static string NormalizeSlug(string slug)

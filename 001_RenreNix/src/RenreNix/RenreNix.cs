@@ -8,16 +8,6 @@ using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Controls;
 using System.Xml.Linq;
-using OrgPath = System.IO.Path;
-using OrgFile = System.IO.File;
-using OrgDirectory = System.IO.Directory;
-using OrgDirectoryInfo = System.IO.DirectoryInfo;
-using OrgFileInfo = System.IO.FileInfo;
-using OrgStreamWriter = System.IO.StreamWriter;
-using OrgFileStream = System.IO.FileStream;
-using OrgFileMode = System.IO.FileMode;
-using OrgSearchOption = System.IO.SearchOption;
-using OrgFileAttributes = System.IO.FileAttributes;
 
 namespace RenreNix
 {

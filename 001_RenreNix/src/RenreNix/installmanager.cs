@@ -182,7 +182,6 @@ namespace RenreNix
                 throw new InvalidDataException("InstallDirectory برای بازی مشخص نشده است.");
 
             var installDir = ResolveInstallDirectory(game.InstallDirectory);
-            var configuredInstallDirectory = installDir;
             // The download folder sits inside playnite_files. CopyMetadataDirectory carries that
             // folder into staging, so archivePath still points to an existing location after the
             // swap when DeleteDownloadState runs.
@@ -217,8 +216,7 @@ namespace RenreNix
                             progress.DownloadedBytes,
                             progress.TotalBytes);
 
-                        var speed = (progress.SpeedBytesPerSecond / 1048576d)
-                            .ToString("0.0");
+                        var speed = FormatSpeed(progress.SpeedBytesPerSecond);
 
                         progressArgs.Text = string.Format(
                             "در حال دانلود بازی {0}:\n{1}  |  سرعت: {2} MB/s  |  زمان: {3}",
@@ -308,24 +306,23 @@ namespace RenreNix
             // نصب بازی
             progressArgs.Text = "در حال نصب بازی " + game.Name;
 
-            var installDirectory = installDir;
             // Staging and backup are sibling folders named after the install folder. For example,
             // D:\Games\Foo gives D:\Games\Foo.installing and D:\Games\Foo.backup, on the same
             // volume, so Directory.Move can rename them.
-            var stagingDirectory = installDirectory + ".installing";
-            var backupDirectory = installDirectory + ".backup";
+            var stagingDirectory = installDir + ".installing";
+            var backupDirectory = installDir + ".backup";
 
             // Runs before anything is written, so leftovers from a crashed earlier install are
             // resolved first.
             CleanupInterruptedInstall(
-                installDirectory,
+                installDir,
                 stagingDirectory,
                 backupDirectory);
 
             Directory.CreateDirectory(stagingDirectory);
             // The playnite_files folder is carried into the new install, because the swap replaces
             // the whole install folder.
-            CopyMetadataDirectory(installDirectory, stagingDirectory);
+            CopyMetadataDirectory(installDir, stagingDirectory);
 
             try
             {
@@ -363,14 +360,14 @@ namespace RenreNix
                 game.GameId);
 
             SwapInstallDirectories(
-                installDirectory,
+                installDir,
                 stagingDirectory,
                 backupDirectory);
 
             // The path is resolved again against the final folder, because the staging path stops
             // existing after the swap.
             var executablePath = ResolveExecutablePath(
-                configuredInstallDirectory,
+                installDir,
                 relativeExecutable);
 
             DownloadHelper.DeleteDownloadState(archivePath);
